@@ -4,9 +4,9 @@
  * reads its function pointers, publishes its counts and first parameter values, marks the block
  * ready, then starts AudioLoop on a high-priority thread. The main thread handles one command per
  * request event, writes the result slot before setting the acknowledge event, and pumps window
- * messages for the editor it creates. The audio thread copies two channels in, calls process,
- * copies two out and signals completion. A background thread ends the process when the parent
- * exits.
+ * messages for the editor it creates. The audio thread copies two channels in, calls process
+ * (or the replacing process when the plugin offers one), copies two out and signals completion.
+ * A background thread ends the process when the parent exits.
  */
 using System;
 using System.Runtime.InteropServices;   // DllImport, Marshal
@@ -33,7 +33,7 @@ internal static class VstBridgeHost
     const int OFF_NPARAM = 68, OFF_NIN = 72, OFF_NOUT = 76;
     const int OFF_FLAGS = 80, OFF_UID = 84, OFF_VER = 88;
     const int OFF_EDITREQ = 92;
-    const int OFF_ASEQ = 96, OFF_AACK = 100;
+    const int OFF_ASEQ = 96, OFF_AACK = 100, OFF_AFRAMES = 104, OFF_ARES = 108;
     /// <summary>
     /// The text area spans 1 MiB from 128, so input starts at 1048704, output at 1114240, and the
     /// mapping is 1179776 bytes: four channels of MAXBLK floats per audio area.
@@ -82,12 +82,12 @@ internal static class VstBridgeHost
     [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)]
     struct WNDCLASS { public uint style; public IntPtr lpfnWndProc; public int cbClsExtra,cbWndExtra; public IntPtr hInstance,hIcon,hCursor,hbrBackground; public string lpszMenuName,lpszClassName; }
 
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate IntPtr WndProcDel(IntPtr h,uint m,IntPtr w,IntPtr l);
-    delegate IntPtr DispDel(IntPtr e,int op,int idx,IntPtr val,IntPtr ptr,float opt);
-    delegate float GetParamDel(IntPtr e,int idx);
-    delegate IntPtr MainDel(IntPtr host);
-    delegate void ProcDel(IntPtr e,IntPtr inputs,IntPtr outputs,int frames);
-    delegate void SetParamDel(IntPtr e,int idx,float v);
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr WndProcDel(IntPtr h,uint m,IntPtr w,IntPtr l);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate IntPtr DispDel(IntPtr e,int op,int idx,IntPtr val,IntPtr ptr,float opt);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate float GetParamDel(IntPtr e,int idx);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate IntPtr MainDel(IntPtr host);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate void ProcDel(IntPtr e,IntPtr inputs,IntPtr outputs,int frames);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate void SetParamDel(IntPtr e,int idx,float v);
 
     static IntPtr shm,evReq,evAck,evAudioReq,evAudioDone;
     static IntPtr effect,plugin;
@@ -165,15 +165,16 @@ internal static class VstBridgeHost
         if(mainAddr==IntPtr.Zero) mainAddr=GetProcAddress(plugin,"main");
         if(mainAddr==IntPtr.Zero) return 4;
         MainDel mainF=(MainDel)Marshal.GetDelegateForFunctionPointer(mainAddr,typeof(MainDel));
-        // The factory is called with a zero host callback; the effect pointer it returns is the
+        // The factory is called with the host callback; the effect pointer it returns is the
         // first argument of every later call.
-        effect=mainF(IntPtr.Zero);
+        effect=mainF(Marshal.GetFunctionPointerForDelegate(hostCb));
         if(effect==IntPtr.Zero) return 5;
 
-        // Function pointers sit at byte offsets 4, 8, 12 and 16 of the effect structure; OFF_ACK
-        // and OFF_I0 are used here only for their values 12 and 16.
+        // Function pointers sit at byte offsets 4, 8, 12 and 16 of the effect structure, and the
+        // replacing process at 80 when flag 0x10 is set; OFF_ACK and OFF_I0 are used here only for
+        // their values 12 and 16.
         IntPtr dispP=Marshal.ReadIntPtr(effect,4);
-        IntPtr procP=Marshal.ReadIntPtr(effect,8);
+        IntPtr procP=Marshal.ReadIntPtr(effect,(Marshal.ReadInt32(effect,36)&0x10)!=0?80:8);
         IntPtr setP_=Marshal.ReadIntPtr(effect,(int)OFF_ACK);
         IntPtr getP_=Marshal.ReadIntPtr(effect,(int)OFF_I0);
         disp=(DispDel)Marshal.GetDelegateForFunctionPointer(dispP,typeof(DispDel));
@@ -303,9 +304,11 @@ internal static class VstBridgeHost
             while(PeekMessageW(out m,IntPtr.Zero,0,0,1)) { TranslateMessage(ref m); DispatchMessageW(ref m); }
         }
 
-        // shutdown; a watchdog guarantees we don't hang if the plugin's teardown
-        // calls back into / blocks on the host.
-        var wd=new Thread(delegate(){ try{ Shutdown(); }catch{} Environment.Exit(0); }); wd.IsBackground=true; wd.Start();
+        // The editor is closed here, on the thread that created it; then a watchdog lets the audio
+        // thread finish its block and guarantees we don't hang if the plugin's teardown calls back
+        // into / blocks on the host.
+        try { CloseEditor(); } catch {}
+        var wd=new Thread(delegate(){ try{ audioThread.Join(); Shutdown(); }catch{} Environment.Exit(0); }); wd.IsBackground=true; wd.Start();
         // Gives Shutdown 500 ms; if the plugin's teardown blocks, the process exits anyway.
         wd.Join(500); Environment.Exit(0); return 0;
     }
@@ -317,7 +320,7 @@ internal static class VstBridgeHost
             // Serves one block per audio request, polling every 20 ms so quit is noticed.
             if(WaitForSingleObject(evAudioReq,20)==0)
             {
-                int nf=R(OFF_I0);
+                int nf=R(OFF_AFRAMES);
                 // Zero, negative or above-4096 counts fall back to 256, e.g. nf=5000 processes 256
                 // frames.
                 if(nf<=0||nf>MAXBLK) nf=256;
@@ -343,9 +346,10 @@ internal static class VstBridgeHost
                     CopyMemory(new IntPtr(shm.ToInt64()+OFF_OUT+ch*MAXBLK*4), new IntPtr(outBufs.ToInt64()+ch*MAXBLK*4), nf*4);
 
                 // Echoing the sequence number lets the host match this reply to its request; nf
-                // reports the count actually processed, both written before the done event.
+                // reports the count actually processed in the audio thread's own result slot, both
+                // written before the done event.
                 W(OFF_AACK,R(OFF_ASEQ));
-                W(OFF_RES,nf);
+                W(OFF_ARES,nf);
                 SetEvent(evAudioDone);
             }
         }
@@ -395,6 +399,12 @@ internal static class VstBridgeHost
         DestroyWindow(editorWnd); editorWnd=IntPtr.Zero;
     }
     static WndProcDel wndDel; // keep delegate alive
+    static DispDel hostCb=HostCallback; // keep delegate alive
+    /// <summary>
+    /// The plugin's callback into the host: opcode 1 answers the host's VST version, 2400; every
+    /// other request answers zero.
+    /// </summary>
+    static IntPtr HostCallback(IntPtr e,int op,int idx,IntPtr val,IntPtr ptr,float opt){ return op==1?(IntPtr)2400:IntPtr.Zero; }
     static IntPtr WndProc(IntPtr h,uint m,IntPtr w,IntPtr l)
     {
         // Closing through CloseEditor tells the plugin before the window goes; returning zero

@@ -5,9 +5,11 @@
  * are added. It creates the mapping and the four events, starts the helper, waits for the state
  * slot to become 1, prints what was published, then reads commands from standard input, one a line:
  *   init | dispatch OP INDEX VALUE OPT [TEXT] | set INDEX VALUE | get INDEX | rate HZ | block FRAMES
- *   mains 0/1 | cmd CODE [I0 I1 OPT] | audio FRAMES [LEFT RIGHT]... | open | close | editreq | quit
+ *   mains 0/1 | cmd CODE [I0 I1 OPT] | audio FRAMES [LEFT RIGHT]... | getaudio INDEX FRAMES [LEFT
+ *   RIGHT]... | open | close | editreq | quit
  * TEXT, "-" for empty, is written to the text area and passes it to the plugin; the area is
  * printed after. Audio input comes as left/right sample pairs; the first eight output frames print.
+ * getaudio sends an audio block, gets parameter INDEX while it runs, then prints the block's reply.
  */
 #define _GNU_SOURCE
 #include <signal.h>
@@ -27,7 +29,7 @@ unsigned WaitForSingleObject(void *h, unsigned ms);
 
 enum { STATE = 0, CMD = 4, SEQ = 8, I0 = 16, I1 = 20, RES = 24, SLEN = 28, OPT = 32, PARAMS = 36,
        NPARAM = 68, NIN = 72, NOUT = 76, FLAGS = 80, UID = 84, VER = 88, EDITREQ = 92, ASEQ = 96,
-       AACK = 100, TEXT = 128, IN = TEXT + (1 << 20), OUT = IN + 4096 * 16, SIZE = OUT + 4096 * 16 };
+       AACK = 100, AFRAMES = 104, ARES = 108, TEXT = 128, IN = TEXT + (1 << 20), OUT = IN + 4096 * 16, SIZE = OUT + 4096 * 16 };
 static const char *suffix[4] = { "_req", "_ack", "_areq", "_adone" };
 
 static char *shm, names[5][64];
@@ -130,17 +132,22 @@ int main(int argc, char **argv)
         else if (!strcmp(word, "cmd") && sscanf(rest, "%d %d %d %f", &c, &a, &b, &f) >= 1) {
             *slot(I0) = a; *slot(I1) = b; *fslot(OPT) = f; request(c);
         }
-        else if (!strcmp(word, "audio") && sscanf(rest, "%d%n", &a, &n) == 1) {
+        else if ((!strcmp(word, "audio") && sscanf(rest, "%d%n", &a, &n) == 1) ||
+                 (!strcmp(word, "getaudio") && sscanf(rest, "%d %d%n", &b, &a, &n) == 2)) {
             memset(shm + IN, 0, 2 * 4096 * 4);
             float *in = fslot(IN);
             rest += n;
             for (int i = 0; i < 4096 && sscanf(rest, "%f%n", &f, &n) == 1; i++, rest += n)
                 in[(i & 1) * 4096 + i / 2] = f;
-            *slot(I0) = a; *slot(ASEQ) = ++seq;
+            *slot(AFRAMES) = a; *slot(ASEQ) = ++seq;
             SetEvent(ev[2]);
+            if (*word == 'g') {
+                *slot(I0) = b; request(4);
+                printf("VALUE=%g\n", *fslot(RES));
+            }
             if (WaitForSingleObject(ev[3], 10000)) { printf("no audio reply\n"); ended(0); continue; }
-            printf("AACK=%d RES=%d OUT=", *slot(AACK), *slot(RES));
-            for (int i = 0; i < *slot(RES) && i < 8; i++)
+            printf("AACK=%d RES=%d OUT=", *slot(AACK), *slot(ARES));
+            for (int i = 0; i < *slot(ARES) && i < 8; i++)
                 printf("%s%g,%g", i ? " " : "", *fslot(OUT + 4 * i), *fslot(OUT + 4 * (4096 + i)));
             printf("\n");
         }

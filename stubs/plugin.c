@@ -1,7 +1,8 @@
 /*
  * Stand-in for a VST2-style plugin, built for i386 as libplugin.so. VSTPluginMain returns an effect
- * structure laid out as Program.cs reads it. Parameters are stored and read back; parameter 0 is a
- * gain, and process adds gain * input to each output. The dispatcher prints every call on standard
+ * structure laid out as Program.cs reads it, after asking the host callback for the host's version.
+ * Parameters are stored and read back; parameter 0 is a gain, and process adds gain * input to each
+ * output; with PLUGIN_REPLACING=1 process does nothing and processReplacing writes gain * input. The dispatcher prints every call on standard
  * error and acts on the opcodes the helper sends: 0/1 open/close, 10 sample rate, 11 block size,
  * 12 mains, 14/15 editor open/close, 4 and 5 set and get the program name through ptr, 8 writes a
  * parameter's name into ptr, and 59 with index 27 (Escape) while the editor is open clicks the
@@ -22,7 +23,9 @@ struct Effect {
     int programs, params, inputs, outputs, flags;
     int reserved[8];
     int uniqueId, version;
+    void (*processReplacing)(Effect *e, float **in, float **out, int frames);
 };
+typedef int (*HostCallback)(Effect *e, int op, int index, int value, void *ptr, float opt);
 
 void *SendMessageW(void *h, unsigned msg, void *w, void *l);
 
@@ -68,6 +71,15 @@ static void process(Effect *e, float **in, float **out, int frames)
             out[ch][i] += param[0] * in[ch % e->inputs][i];
 }
 
+static void processNothing(Effect *e, float **in, float **out, int frames) {}
+
+static void processReplacing(Effect *e, float **in, float **out, int frames)
+{
+    for (int ch = 0; ch < e->outputs; ch++)
+        for (int i = 0; i < frames; i++)
+            out[ch][i] = e->inputs ? param[0] * in[ch % e->inputs][i] : 0;
+}
+
 static void setParameter(Effect *e, int index, float v)
 {
     if (index >= 0 && index < e->params) param[index] = v;
@@ -78,10 +90,12 @@ static float getParameter(Effect *e, int index)
     return index >= 0 && index < e->params ? param[index] : 0;
 }
 
-Effect *VSTPluginMain(void *host)
+Effect *VSTPluginMain(HostCallback host)
 {
     const char *none = getenv("PLUGIN_NO_EFFECT");
-    if (none && atoi(none)) return 0;
+    int version = host(0, 1, 0, 0, 0, 0);
+    fprintf(stderr, "plugin: host version %d\n", version);
+    if (!version || (none && atoi(none))) return 0;
     effect.magic = 0x56737450;
     effect.dispatcher = dispatcher;
     effect.process = process;
@@ -92,6 +106,11 @@ Effect *VSTPluginMain(void *host)
     effect.inputs = count("PLUGIN_INPUTS", 2, 16);
     effect.outputs = count("PLUGIN_OUTPUTS", 2, 16);
     effect.flags = 1; /* has an editor */
+    if (count("PLUGIN_REPLACING", 0, 1)) {
+        effect.flags |= 16;
+        effect.process = processNothing;
+        effect.processReplacing = processReplacing;
+    }
     effect.uniqueId = 0x4B785374;
     effect.version = 1200;
     param[0] = 1;

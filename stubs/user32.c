@@ -8,7 +8,7 @@
 #include <stdio.h>
 #include "wide.h"
 
-typedef void *(*WndProc)(void *h, unsigned msg, void *w, void *l);
+typedef void *(__attribute__((stdcall)) *WndProc)(void *h, unsigned msg, void *w, void *l);
 typedef struct { unsigned style; WndProc proc; int clsExtra, wndExtra; void *inst, *icon, *cursor, *brush; WCHAR *menu, *name; } WNDCLASS;
 typedef struct { void *hwnd; unsigned message; void *w, *l; unsigned time; int x, y; } MSG;
 
