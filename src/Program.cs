@@ -99,7 +99,7 @@ internal static class VstBridgeHost
     static volatile bool quit=false;
     static int nIn=4,nOut=4;
     /// <summary>
-    /// inBufs and outBufs hold four channels of MAXBLK floats; inPtrs and outPtrs are the
+    /// inBufs and outBufs hold eight channels of MAXBLK floats; inPtrs and outPtrs are the
     /// per-channel pointer arrays handed to process.
     /// </summary>
     static IntPtr inPtrs,outPtrs,inBufs,outBufs;
@@ -183,7 +183,7 @@ internal static class VstBridgeHost
         getP=(GetParamDel)Marshal.GetDelegateForFunctionPointer(getP_,typeof(GetParamDel));
 
         // Counts come from effect offsets 24, 28 and 32. Channel counts below 1 become 2 and above
-        // 4 become 4, e.g. 6 outputs gives nOut=4, matching the four prepared buffers.
+        // 4 become 4, e.g. 6 outputs gives nOut=4, matching the four channels the audio loop fills.
         int nParam=Marshal.ReadInt32(effect,(int)OFF_RES);
         nIn=Marshal.ReadInt32(effect,(int)OFF_SLEN); if(nIn<1)nIn=2; if(nIn>4)nIn=4;
         nOut=Marshal.ReadInt32(effect,(int)OFF_OPT); if(nOut<1)nOut=2; if(nOut>4)nOut=4;
@@ -195,13 +195,14 @@ internal static class VstBridgeHost
         disp(effect,CMD_MAINS,0,(IntPtr)512,IntPtr.Zero,0);
 
         // audio buffers
-        inBufs=Marshal.AllocHGlobal(65536);
-        outBufs=Marshal.AllocHGlobal(65536);
-        // Room for eight pointers, of which four are filled: channel ch points ch*16384 bytes into
-        // its buffer.
+        inBufs=Marshal.AllocHGlobal(131072);
+        outBufs=Marshal.AllocHGlobal(131072);
+        Marshal.Copy(new byte[131072],0,inBufs,131072);
+        // Eight pointers, all filled, so a plugin with up to eight channels finds a buffer for each
+        // (inputs 4 to 7 stay zero): channel ch points ch*16384 bytes into its buffer.
         inPtrs=Marshal.AllocHGlobal(IntPtr.Size*8);
         outPtrs=Marshal.AllocHGlobal(IntPtr.Size*8);
-        for(int ch=0;ch<4;ch++)
+        for(int ch=0;ch<8;ch++)
         {
             Marshal.WriteIntPtr(inPtrs, ch*IntPtr.Size, new IntPtr(inBufs.ToInt64()+ch*MAXBLK*4));
             Marshal.WriteIntPtr(outPtrs,ch*IntPtr.Size, new IntPtr(outBufs.ToInt64()+ch*MAXBLK*4));

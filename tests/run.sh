@@ -30,6 +30,7 @@ host <<<$'set 0 0.5\naudio 3 1 2 3 4 5 6\naudio 0\naudio 5000\ngetaudio 9 3 1 2 
 check audio "AACK=1 RES=3 OUT=0.5,1 1.5,2 2.5,3"; check audio "AACK=2 RES=256"; check audio "AACK=3 RES=256"
 check "audio beside a command" $'VALUE=0.5625\nAACK=4 RES=3 OUT=0.5,1 1.5,2 2.5,3'
 out=$(PLUGIN_REPLACING=1 ./run.sh <<<$'set 0 0.5\naudio 2 1 2 3 4' 2>&1); check "replacing process" "OUT=0.5,1 1.5,2"
+out=$(PLUGIN_INPUTS=6 PLUGIN_OUTPUTS=6 ./run.sh <<<$'audio 2 1 2 3 4' 2>&1); check "six channels" "AACK=1 RES=2 OUT=1,2 3,4"
 host <<<$'quit'
 check quit $'RES=1\n'; check quit $'op=12 index=0 value=0 opt=0 ptr=(nil)\nplugin: dispatch op=1 '; check quit "helper ended"
 
