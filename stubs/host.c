@@ -29,7 +29,8 @@ unsigned WaitForSingleObject(void *h, unsigned ms);
 
 enum { STATE = 0, CMD = 4, SEQ = 8, I0 = 16, I1 = 20, RES = 24, SLEN = 28, OPT = 32, PARAMS = 36,
        NPARAM = 68, NIN = 72, NOUT = 76, FLAGS = 80, UID = 84, VER = 88, EDITREQ = 92, ASEQ = 96,
-       AACK = 100, AFRAMES = 104, ARES = 108, TEXT = 128, IN = TEXT + (1 << 20), OUT = IN + 4096 * 16, SIZE = OUT + 4096 * 16 };
+       AACK = 100, AFRAMES = 104, ARES = 108, TEXT = 128, IN = TEXT + (1 << 20), OUT = IN + 4096 * 16,
+       SIZE = OUT + 4096 * 16 };
 static const char *suffix[4] = { "_req", "_ack", "_areq", "_adone" };
 
 static char *shm, names[5][64];
@@ -141,7 +142,7 @@ int main(int argc, char **argv)
                 in[(i & 1) * 4096 + i / 2] = f;
             *slot(AFRAMES) = a; *slot(ASEQ) = ++seq;
             SetEvent(ev[2]);
-            if (*word == 'g') {
+            if (!strcmp(word, "getaudio")) {
                 *slot(I0) = b; request(4);
                 printf("VALUE=%g\n", *fslot(RES));
             }

@@ -2,12 +2,13 @@
  * Stand-in for a VST2-style plugin, built for i386 as libplugin.so. VSTPluginMain returns an effect
  * structure laid out as Program.cs reads it, after asking the host callback for the host's version.
  * Parameters are stored and read back; parameter 0 is a gain, and process adds gain * input to each
- * output; with PLUGIN_REPLACING=1 process does nothing and processReplacing writes gain * input. The dispatcher prints every call on standard
- * error and acts on the opcodes the helper sends: 0/1 open/close, 10 sample rate, 11 block size,
- * 12 mains, 14/15 editor open/close, 4 and 5 set and get the program name through ptr, 8 writes a
- * parameter's name into ptr, and 59 with index 27 (Escape) while the editor is open clicks the
- * editor window's close box. PLUGIN_PARAMS, PLUGIN_INPUTS and PLUGIN_OUTPUTS set the counts
- * (10, 2, 2); PLUGIN_NO_EFFECT=1 makes VSTPluginMain return none.
+ * output; with PLUGIN_REPLACING=1 process does nothing and processReplacing clears each output,
+ * then adds as process does. The dispatcher prints every call on standard error and acts on the
+ * opcodes the helper sends: 0/1 open/close, 10 sample rate, 11 block size, 12 mains, 14/15 editor
+ * open/close, 4 and 5 set and get the program name through ptr, 8 writes a parameter's name into
+ * ptr, and 59 with index 27 (Escape) while the editor is open clicks the editor window's close box.
+ * PLUGIN_PARAMS, PLUGIN_INPUTS and PLUGIN_OUTPUTS set the counts (10, 2, 2); PLUGIN_NO_EFFECT=1
+ * makes VSTPluginMain return none.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -75,9 +76,8 @@ static void processNothing(Effect *e, float **in, float **out, int frames) {}
 
 static void processReplacing(Effect *e, float **in, float **out, int frames)
 {
-    for (int ch = 0; ch < e->outputs; ch++)
-        for (int i = 0; i < frames; i++)
-            out[ch][i] = e->inputs ? param[0] * in[ch % e->inputs][i] : 0;
+    for (int ch = 0; ch < e->outputs; ch++) memset(out[ch], 0, frames * sizeof **out);
+    process(e, in, out, frames);
 }
 
 static void setParameter(Effect *e, int index, float v)
@@ -93,9 +93,8 @@ static float getParameter(Effect *e, int index)
 Effect *VSTPluginMain(HostCallback host)
 {
     const char *none = getenv("PLUGIN_NO_EFFECT");
-    int version = host(0, 1, 0, 0, 0, 0);
-    fprintf(stderr, "plugin: host version %d\n", version);
-    if (!version || (none && atoi(none))) return 0;
+    fprintf(stderr, "plugin: host version %d\n", host(0, 1, 0, 0, 0, 0));
+    if (none && atoi(none)) return 0;
     effect.magic = 0x56737450;
     effect.dispatcher = dispatcher;
     effect.process = process;
