@@ -171,12 +171,11 @@ internal static class VstBridgeHost
         if(effect==IntPtr.Zero) return 5;
 
         // Function pointers sit at byte offsets 4, 8, 12 and 16 of the effect structure, and the
-        // replacing process at 80 when flag 0x10 is set; OFF_ACK and OFF_I0 are used here only for
-        // their values 12 and 16.
+        // replacing process at 80 when flag 0x10 is set.
         IntPtr dispP=Marshal.ReadIntPtr(effect,4);
         IntPtr procP=Marshal.ReadIntPtr(effect,(Marshal.ReadInt32(effect,36)&0x10)!=0?80:8);
-        IntPtr setP_=Marshal.ReadIntPtr(effect,(int)OFF_ACK);
-        IntPtr getP_=Marshal.ReadIntPtr(effect,(int)OFF_I0);
+        IntPtr setP_=Marshal.ReadIntPtr(effect,12);
+        IntPtr getP_=Marshal.ReadIntPtr(effect,16);
         disp=(DispDel)Marshal.GetDelegateForFunctionPointer(dispP,typeof(DispDel));
         proc=(ProcDel)Marshal.GetDelegateForFunctionPointer(procP,typeof(ProcDel));
         setP=(SetParamDel)Marshal.GetDelegateForFunctionPointer(setP_,typeof(SetParamDel));
@@ -184,9 +183,9 @@ internal static class VstBridgeHost
 
         // Counts come from effect offsets 24, 28 and 32. Channel counts below 1 become 2 and above
         // 4 become 4, e.g. 6 outputs gives nOut=4, matching the four channels the audio loop fills.
-        int nParam=Marshal.ReadInt32(effect,(int)OFF_RES);
-        nIn=Marshal.ReadInt32(effect,(int)OFF_SLEN); if(nIn<1)nIn=2; if(nIn>4)nIn=4;
-        nOut=Marshal.ReadInt32(effect,(int)OFF_OPT); if(nOut<1)nOut=2; if(nOut>4)nOut=4;
+        int nParam=Marshal.ReadInt32(effect,24);
+        nIn=Marshal.ReadInt32(effect,28); if(nIn<1)nIn=2; if(nIn>4)nIn=4;
+        nOut=Marshal.ReadInt32(effect,32); if(nOut<1)nOut=2; if(nOut>4)nOut=4;
 
         // Opcode 0, then opcode 10 with 44100 in opt and opcode 11 with value 512; CMD_SET_SR and
         // CMD_SET_BS later forward to these same opcodes with the host's values.
@@ -211,9 +210,9 @@ internal static class VstBridgeHost
         // Everything is written before the state slot becomes 1, so a host that sees READY reads
         // complete data. Unique id, version and flags come from effect offsets 72, 76 and 36.
         W(OFF_NPARAM,nParam); W(OFF_NIN,nIn); W(OFF_NOUT,nOut);
-        W(OFF_UID,Marshal.ReadInt32(effect,(int)OFF_NIN));
-        W(OFF_VER,Marshal.ReadInt32(effect,(int)OFF_NOUT));
-        W(OFF_FLAGS,Marshal.ReadInt32(effect,(int)OFF_PARAMS));
+        W(OFF_UID,Marshal.ReadInt32(effect,72));
+        W(OFF_VER,Marshal.ReadInt32(effect,76));
+        W(OFF_FLAGS,Marshal.ReadInt32(effect,36));
         // Only eight parameter slots exist; later parameters are read with CMD_GETPARAM.
         for(int i=0;i<nParam && i<8;i++)
             Marshal.WriteInt32(shm,OFF_PARAMS+i*4,F2I(((GetParamDel)getP)(effect,i)));
