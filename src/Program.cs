@@ -44,8 +44,7 @@ internal static class VstBridgeHost
     const int SHM_SIZE = OFF_OUT + MAXBLK * 4 * 4;
 
     /// <summary>
-    /// Several of these values are also passed to the plugin's dispatcher as opcodes in Run, so
-    /// changing one changes both meanings.
+    /// Command codes the host writes to OFF_CMD, one per request event.
     /// </summary>
     const int CMD_INIT=1, CMD_DISPATCH=2, CMD_SETPARAM=3, CMD_GETPARAM=4,
               CMD_EDIT_OPEN=5, CMD_EDIT_CLOSE=6, CMD_QUIT=8, CMD_SET_SR=9, CMD_SET_BS=10,
@@ -190,8 +189,8 @@ internal static class VstBridgeHost
         // Opcode 0, then opcode 10 with 44100 in opt and opcode 11 with value 512; CMD_SET_SR and
         // CMD_SET_BS later forward to these same opcodes with the host's values.
         disp(effect,0,0,IntPtr.Zero,IntPtr.Zero,0);
-        disp(effect,CMD_SET_BS,0,IntPtr.Zero,IntPtr.Zero,44100f);
-        disp(effect,CMD_MAINS,0,(IntPtr)512,IntPtr.Zero,0);
+        disp(effect,10,0,IntPtr.Zero,IntPtr.Zero,44100f);
+        disp(effect,11,0,(IntPtr)512,IntPtr.Zero,0);
 
         // audio buffers
         inBufs=Marshal.AllocHGlobal(131072);
@@ -264,11 +263,11 @@ internal static class VstBridgeHost
                     // SET_SR sends opcode 10 with the rate in opt, SET_BS opcode 11 with OFF_I0 as
                     // value, MAINS opcode 12 with OFF_I0 as value.
                     case CMD_SET_SR:
-                        disp(effect,CMD_SET_BS,0,IntPtr.Zero,IntPtr.Zero,optF);
+                        disp(effect,10,0,IntPtr.Zero,IntPtr.Zero,optF);
                         res=1;
                         break;
                     case CMD_SET_BS:
-                        disp(effect,CMD_MAINS,0,(IntPtr)extIdx,IntPtr.Zero,0);
+                        disp(effect,11,0,(IntPtr)extIdx,IntPtr.Zero,0);
                         res=1;
                         break;
                     case CMD_MAINS:
