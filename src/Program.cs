@@ -4,9 +4,10 @@
  * reads its function pointers, publishes its counts and first parameter values, marks the block
  * ready, then starts AudioLoop on a high-priority thread. The main thread handles one command per
  * request event, writes the result slot before setting the acknowledge event, and pumps window
- * messages for the editor it creates. The audio thread copies two channels in, calls process
- * (or the replacing process when the plugin offers one), copies two out and signals completion.
- * A background thread ends the process when the parent exits.
+ * messages for the editor it creates. The audio thread copies two channels in, calls process,
+ * copies two out and signals completion. A background thread ends the process when the parent
+ * exits.
+ * When the plugin offers a replacing process, that one is the process called.
  */
 using System;
 using System.Runtime.InteropServices;   // DllImport, Marshal
@@ -33,7 +34,8 @@ internal static class VstBridgeHost
     const int OFF_NPARAM = 68, OFF_NIN = 72, OFF_NOUT = 76;
     const int OFF_FLAGS = 80, OFF_UID = 84, OFF_VER = 88;
     const int OFF_EDITREQ = 92;
-    const int OFF_ASEQ = 96, OFF_AACK = 100, OFF_AFRAMES = 104, OFF_ARES = 108;
+    const int OFF_ASEQ = 96, OFF_AACK = 100;
+    const int OFF_AFRAMES = 104, OFF_ARES = 108;
     /// <summary>
     /// The text area spans 1 MiB from 128, so input starts at 1048704, output at 1114240, and the
     /// mapping is 1179776 bytes: four channels of MAXBLK floats per audio area.
@@ -172,7 +174,8 @@ internal static class VstBridgeHost
         // Function pointers sit at byte offsets 4, 8, 12 and 16 of the effect structure, and the
         // replacing process at 80 when flag 0x10 is set.
         IntPtr dispP=Marshal.ReadIntPtr(effect,4);
-        IntPtr procP=Marshal.ReadIntPtr(effect,(Marshal.ReadInt32(effect,36)&0x10)!=0?80:8);
+        IntPtr procP=Marshal.ReadIntPtr(effect,8);
+        if((Marshal.ReadInt32(effect,36)&0x10)!=0) procP=Marshal.ReadIntPtr(effect,80);
         IntPtr setP_=Marshal.ReadIntPtr(effect,12);
         IntPtr getP_=Marshal.ReadIntPtr(effect,16);
         disp=(DispDel)Marshal.GetDelegateForFunctionPointer(dispP,typeof(DispDel));
@@ -303,10 +306,10 @@ internal static class VstBridgeHost
             while(PeekMessageW(out m,IntPtr.Zero,0,0,1)) { TranslateMessage(ref m); DispatchMessageW(ref m); }
         }
 
-        // The editor is closed here, on the thread that created it; then a watchdog lets the audio
-        // thread finish its block and guarantees we don't hang if the plugin's teardown calls back
-        // into / blocks on the host.
+        // The editor is closed here, on the thread that created it.
         try { CloseEditor(); } catch {}
+        // shutdown; a watchdog guarantees we don't hang if the plugin's teardown
+        // calls back into / blocks on the host.
         var wd=new Thread(delegate(){ try{ audioThread.Join(); Shutdown(); }catch{} Environment.Exit(0); }); wd.IsBackground=true; wd.Start();
         // Gives Shutdown 500 ms; if the plugin's teardown blocks, the process exits anyway.
         wd.Join(500); Environment.Exit(0); return 0;
@@ -345,8 +348,7 @@ internal static class VstBridgeHost
                     CopyMemory(new IntPtr(shm.ToInt64()+OFF_OUT+ch*MAXBLK*4), new IntPtr(outBufs.ToInt64()+ch*MAXBLK*4), nf*4);
 
                 // Echoing the sequence number lets the host match this reply to its request; nf
-                // reports the count actually processed in the audio thread's own result slot, both
-                // written before the done event.
+                // reports the count actually processed, both written before the done event.
                 W(OFF_AACK,R(OFF_ASEQ));
                 W(OFF_ARES,nf);
                 SetEvent(evAudioDone);
