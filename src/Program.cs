@@ -217,8 +217,8 @@ internal static class VstBridgeHost
         W(OFF_FLAGS,Marshal.ReadInt32(effect,36));
         // Only eight parameter slots exist; later parameters are read with CMD_GETPARAM.
         for(int i=0;i<nParam && i<8;i++)
-            Marshal.WriteInt32(shm,OFF_PARAMS+i*4,F2I(((GetParamDel)getP)(effect,i)));
-        W(0,1); // READY
+            Marshal.WriteInt32(shm,OFF_PARAMS+i*4,F2I(getP(effect,i)));
+        W(OFF_STATE,1); // READY
 
         // Started after all buffers and counts are set, since AudioLoop reads them without locks.
         var audioThread=new Thread(AudioLoop);
@@ -366,9 +366,9 @@ internal static class VstBridgeHost
         {
             // Icons load once from icon.ico beside the executable; a missing small icon falls back
             // to the big one.
-            string exe=Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),"icon.ico");
-            icoSmall=LoadImageW(IntPtr.Zero,exe,1,16,16,0x10);
-            icoBig  =LoadImageW(IntPtr.Zero,exe,1,32,32,0x10);
+            string icoPath=Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),"icon.ico");
+            icoSmall=LoadImageW(IntPtr.Zero,icoPath,1,16,16,0x10);
+            icoBig  =LoadImageW(IntPtr.Zero,icoPath,1,32,32,0x10);
             if(icoSmall==IntPtr.Zero) icoSmall=icoBig;
         }
         if(wndDel==null) wndDel=new WndProcDel(WndProc);
